@@ -324,7 +324,7 @@ namespace WebSafetyAnalyser
 			ProcessP2 pP2 = new ProcessP2();
 			
 			while(this.keepProcessP2) {
-				pP2.StartDate = this.startDate;
+				pP2.StartDate = this.startDateP2;
 				pP2.run();
 				P2(this, new CustomEventArgs(DateTime.Now.ToString()));
 				Thread.Sleep(this.timeoutP2);
@@ -400,8 +400,7 @@ namespace WebSafetyAnalyser
 		/// </summary>
 		public void stopAll()
 		{
-			// Abort is used here instead of the keep flags. The dictionary is not cleared, so a
-			// later start() for the same process returns false.
+			// Abort is used here instead of the keep flags.
 			foreach (KeyValuePair<Process, Thread> kvp in this.runningProcesses)
 			{
 			    try {
@@ -411,6 +410,7 @@ namespace WebSafetyAnalyser
 			    	// ignored
 			    }
 			}
+			this.runningProcesses.Clear();
 		}
 	}
 }

@@ -7,7 +7,6 @@ namespace WebSafetyAnalyser.Processes
     using System.Net;
     using System.Text;
     using MySql.Data.MySqlClient;
-    using WebSafetyAnalyser.Reports;
 
     /// <summary>
     /// Description of ProcessP1.
