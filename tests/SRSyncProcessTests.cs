@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Xunit;
 
 namespace WebSafetyAnalyser.Tests
@@ -32,6 +33,9 @@ namespace WebSafetyAnalyser.Tests
 
 			Assert.True(sync.startP4(SRSyncProcess.Process.P4, 1, future, 0));
 			Assert.True(sync.start(SRSyncProcess.Process.P3, 1, future, false, false, false));
+			// Under Mono, an Abort that lands while a schedule is still loading its settings ends
+			// the whole process; here both schedules are waiting, as stopAll meets them in use.
+			Thread.Sleep(500);
 			sync.stopAll();
 			Assert.True(sync.startP4(SRSyncProcess.Process.P4, 1, future, 0));
 			Assert.True(sync.stop(SRSyncProcess.Process.P4));
