@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Threading;
 using MySql.Data.MySqlClient;
-using WebSafetyAnalyser;
 using WebSafetyAnalyser.DAL;
 using WebSafetyAnalyser.Utils;
 using Xunit;
