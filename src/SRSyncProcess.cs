@@ -38,8 +38,8 @@ namespace WebSafetyAnalyser
             set
             {
                 // The setters take seconds and store milliseconds, for example 30 becomes 30000.
-                // start() overwrites these from the timeout field, so values set here are lost
-                // when a process starts.
+                // A start overload that takes a timeout replaces the value set here; start(process)
+                // keeps it.
                 timeoutP1 = value * 1000;
             }
         }
@@ -84,8 +84,8 @@ namespace WebSafetyAnalyser
 		private DateTime startDateP4;
 		private DateTime startDateFP4;
 		
-		// timeout em milisegundos para os Windows Services P1, P2 e P3
-		private int timeout;
+		// timeout em milisegundos para os Windows Services P1, P2 e P3; -1 enquanto nenhum foi dado
+		private int timeout = -1;
 		/// <summary>
 		/// These are milliseconds. The value passed to start() is multiplied by 1000 without an
 		/// overflow check, so anything above about 2147483 seconds wraps around.
@@ -183,7 +183,7 @@ namespace WebSafetyAnalyser
 						
 					case Process.P1:
 						this.keepProcessP1 = true;
-						this.timeoutP1 = this.timeout * 1000;
+						if (this.timeout >= 0) this.timeoutP1 = this.timeout * 1000;
 						// The variable names here are swapped, but each thread runs the method it
 						// is created with.
 						Thread processP4 = new Thread(this.ProcessP1);
@@ -195,7 +195,7 @@ namespace WebSafetyAnalyser
 						
 					case Process.P2:
 						this.keepProcessP2 = true;
-						this.timeoutP2 = this.timeout * 1000;
+						if (this.timeout >= 0) this.timeoutP2 = this.timeout * 1000;
 						Thread processP2 = new Thread(this.ProcessP2);
 						processP2.Start();
 						this.runningProcesses.Add(Process.P2, processP2);
@@ -205,7 +205,7 @@ namespace WebSafetyAnalyser
 	
 					case Process.P3:
 						this.keepProcessP3 = true;
-						this.timeoutP3 = this.timeout * 1000;
+						if (this.timeout >= 0) this.timeoutP3 = this.timeout * 1000;
 						Thread processP3 = new Thread(this.ProcessP3);
 						processP3.Start();
 						this.runningProcesses.Add(Process.P3, processP3);
@@ -215,7 +215,7 @@ namespace WebSafetyAnalyser
 						
 					case Process.FP3:
 						this.keepProcessP3 = true;
-						this.timeoutP3 = this.timeout * 1000;
+						if (this.timeout >= 0) this.timeoutP3 = this.timeout * 1000;
 						Thread processFP3 = new Thread(this.ProcessFP3);
 						// Forced runs are not added to the dictionary, so they can run alongside
 						// P3 and each other, and stop() and stopAll() cannot see them. Setting
@@ -227,7 +227,7 @@ namespace WebSafetyAnalyser
 
 					case Process.P4:
 						this.keepProcessP4 = true;
-						this.timeoutP4 = this.timeout * 1000;
+						if (this.timeout >= 0) this.timeoutP4 = this.timeout * 1000;
 						Thread processFP4 = new Thread(this.ProcessP4);
 						processFP4.Start();
 						this.runningProcesses.Add(Process.P4, processFP4);
@@ -237,7 +237,7 @@ namespace WebSafetyAnalyser
 						
 					case Process.FP4:
 						this.keepProcessP4 = true;
-						this.timeoutP4 = this.timeout * 1000;
+						if (this.timeout >= 0) this.timeoutP4 = this.timeout * 1000;
 						Thread processP1 = new Thread(this.ProcessFP4);
 						processP1.Start();
 
@@ -246,6 +246,9 @@ namespace WebSafetyAnalyser
 
 				}
 			}
+			// The timeout given to an overload is used once, so a later start(process) keeps the
+			// value set through TimeoutP1..TimeoutP4.
+			this.timeout = -1;
 			return r;
 		}
 		
@@ -268,31 +271,31 @@ namespace WebSafetyAnalyser
 						
 					case Process.P1:
 						this.keepProcessP1 = false;
-						// The thread may be mid-run or sleeping up to its timeout. After 5 seconds
-						// it is removed from the dictionary anyway and may keep running until its
-						// loop next checks the flag.
-						this.runningProcesses[Process.P1].Join(5000);
+						// The thread may be mid-run or sleeping up to its timeout; it is removed
+						// from the dictionary only once it has ended, so a restart cannot run
+						// beside it.
+						this.runningProcesses[Process.P1].Join();
 						r = true;
 						this.runningProcesses.Remove(Process.P1);
 						break;
 						
 					case Process.P2:
 						this.keepProcessP2 = false;
-						this.runningProcesses[Process.P2].Join(5000);
+						this.runningProcesses[Process.P2].Join();
 						this.runningProcesses.Remove(Process.P2);
 						r = true;
 						break;
 	
 					case Process.P3:
 						this.keepProcessP3 = false;
-						this.runningProcesses[Process.P3].Join(5000);
+						this.runningProcesses[Process.P3].Join();
 						this.runningProcesses.Remove(Process.P3);						
 						r = true;
 						break;
 
 					case Process.P4:
 						this.keepProcessP4 = false;
-						this.runningProcesses[Process.P4].Join(5000);
+						this.runningProcesses[Process.P4].Join();
 						this.runningProcesses.Remove(Process.P4);
 						r = true;
 						break;
@@ -313,8 +316,7 @@ namespace WebSafetyAnalyser
 			// seeing the write.
 			while(this.keepProcessP1) {
 				pP1.run();
-				// Raising the event throws if nothing is subscribed, which ends the thread.
-				P1(this, new CustomEventArgs(DateTime.Now.ToString()));
+				P1?.Invoke(this, new CustomEventArgs(DateTime.Now.ToString()));
 				Thread.Sleep(this.timeoutP1);
 			}			
 		}
@@ -326,7 +328,7 @@ namespace WebSafetyAnalyser
 			while(this.keepProcessP2) {
 				pP2.StartDate = this.startDateP2;
 				pP2.run();
-				P2(this, new CustomEventArgs(DateTime.Now.ToString()));
+				P2?.Invoke(this, new CustomEventArgs(DateTime.Now.ToString()));
 				Thread.Sleep(this.timeoutP2);
 			}
 		}
@@ -346,7 +348,7 @@ namespace WebSafetyAnalyser
 					pP3.IsToIgnoreRepeatedPositions = this.ignoreRepeatedPositions;
 					pP3.IsForce = false;
 					pP3.run();
-					P3(this, new CustomEventArgs(DateTime.Now.ToString()));
+					P3?.Invoke(this, new CustomEventArgs(DateTime.Now.ToString()));
 					this.startDateP3 = this.startDateP3.AddDays(1);
 				}
 				Thread.Sleep(this.timeoutP3);
@@ -362,7 +364,7 @@ namespace WebSafetyAnalyser
 			pFP3.IsToIgnoreRepeatedPositions = this.ignoreRepeatedPositions;
 			pFP3.IsForce = true;
 			pFP3.run();
-			FP3(this, new CustomEventArgs(DateTime.Now.ToString()));
+			FP3?.Invoke(this, new CustomEventArgs(DateTime.Now.ToString()));
 		}
 
 		private void ProcessP4()
@@ -376,7 +378,7 @@ namespace WebSafetyAnalyser
 					pP4.DaysBehind = this.daysBehind;
 					pP4.IsForce = false;
 					pP4.run();
-					P4(this, new CustomEventArgs(DateTime.Now.ToString()));
+					P4?.Invoke(this, new CustomEventArgs(DateTime.Now.ToString()));
 					this.startDateP4 = this.startDateP4.AddDays(1);
 				}
 				Thread.Sleep(this.timeoutP4);
@@ -390,7 +392,7 @@ namespace WebSafetyAnalyser
 			pFP4.DaysBehind = this.daysBehind;
 			pFP4.IsForce = true;
 			pFP4.run();
-			FP4(this, new CustomEventArgs(DateTime.Now.ToString()));
+			FP4?.Invoke(this, new CustomEventArgs(DateTime.Now.ToString()));
 		}
 		
 		#endregion

@@ -9,10 +9,11 @@ namespace WebSafetyAnalyser.Tests
 		[Fact]
 		public void PostsEachPositionAtOrOverTheRadarSpeedThenRefreshesTheSummary()
 		{
-			// 1001 and 1002 have radar on at 80 and 100; 1003 has it off.
+			// 1001 and 1002 have radar on at 80 and 100; 1003 has it off; 1004, read first, has it on
+			// with no speed set, which fails for that unit alone.
 			Stands.MySql("gcm", "delete from gcm_config; delete from gcm_radar_config;"
-			             + "insert into gcm_config values (1, 80), (2, 100), (3, 50);"
-			             + "insert into gcm_radar_config values (1001, 1, 1), (1002, 2, 1), (1003, 3, 0);");
+			             + "insert into gcm_config values (4, NULL), (1, 80), (2, 100), (3, 50);"
+			             + "insert into gcm_radar_config values (1004, 4, 1), (1001, 1, 1), (1002, 2, 1), (1003, 3, 0);");
 			Stands.SqlServer("delete from rota; insert into rota values (1001, 79), (1001, 80), (1001, 81), (1002, 99), (1002, 100), (1002, 120), (1003, 60)");
 			string events = Path.Combine(Stands.Root, "run", "events.txt");
 			File.Delete(events);

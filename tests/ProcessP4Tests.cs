@@ -37,6 +37,11 @@ namespace WebSafetyAnalyser.Tests
 			// The row just after the cutoff stays.
 			Assert.Equal(new[] { "1001|80", "1002|72" }, Stands.SqlServer("select UnitID, velocidade from RotaHistorico order by UnitID"));
 
+			// A day on, the rest of 2026-12-03 joins the midnight row in its file.
+			Stands.Run(SRSyncProcess.Process.FP4, sync => sync.startP4(SRSyncProcess.Process.FP4, 1, new DateTime(2026, 12, 14), 10));
+			file.Load(Path.Combine(xmlPath, "1002", "20261203.xml"));
+			Assert.Equal(new[] { "71", "72" }, file.SelectNodes("/ps/p/@v").Cast<XmlNode>().Select(v => v.Value));
+
 			new ProcessP4().runImport(Path.Combine(xmlPath, "1001", "20261201.xml"));
 
 			Assert.Equal(archived, Stands.SqlServer(firstDay));

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -39,6 +40,34 @@ namespace WebSafetyAnalyser.Tests
 			sync.stopAll();
 			Assert.True(sync.startP4(SRSyncProcess.Process.P4, 1, future, 0));
 			Assert.True(sync.stop(SRSyncProcess.Process.P4));
+		}
+
+		[Fact]
+		public void ALoopWithNoHandlerKeepsTheTimeoutSetBeforeStartAndARestartAfterStopRunsAlone()
+		{
+			// One radar unit with one position over its speed: each P1 run posts one event.
+			Stands.MySql("gcm", "delete from gcm_config; delete from gcm_radar_config; insert into gcm_config values (1, 80); insert into gcm_radar_config values (1001, 1, 1);");
+			Stands.SqlServer("delete from rota; insert into rota values (1001, 90)");
+			string events = Path.Combine(Stands.Root, "run", "events.txt");
+			File.Delete(events);
+			Func<int> runs = () => File.Exists(events) ? File.ReadAllLines(events).Length : 0;
+			SRSyncProcess sync = new SRSyncProcess();
+			// Longer than 5 s, so a stop that gave up waiting would leave the sleeping loop behind.
+			sync.TimeoutP1 = 7;
+
+			Assert.True(sync.start(SRSyncProcess.Process.P1));
+			for (int i = 0; i < 600 && runs() == 0; i++) {
+				Thread.Sleep(100);
+			}
+			Thread.Sleep(500);
+			Assert.Equal(1, runs());
+
+			Assert.True(sync.stop(SRSyncProcess.Process.P1));
+			Assert.True(sync.start(SRSyncProcess.Process.P1));
+			// The restarted loop runs at once and again 7 s on, and no other loop runs beside it.
+			Thread.Sleep(9000);
+			Assert.Equal(3, runs());
+			sync.stopAll();
 		}
 	}
 }

@@ -30,7 +30,7 @@ namespace WebSafetyAnalyser.Processes
             // and the closing ProcP1 call both use it.
             con.Open();
 
-            // Any failure in the MySQL lookup or in an HTTP post is swallowed here, so the summary
+            // A failure in the MySQL lookup is reported and swallowed here, so the summary
             // procedure below still runs. A failure midway leaves the MySQL reader and connection
             // unclosed.
             try
@@ -53,50 +53,61 @@ namespace WebSafetyAnalyser.Processes
                 //Processa cada cliente que tem radar ativo na lista
                 while (resultReadercli.Read())
                 {
-                    long unitId = resultReadercli.GetInt64(0);
-                    // Positions at or above this value count as speeding; the comparison is
-                    // inclusive.
-                    int velocidadeRadar = resultReadercli.GetInt32(1);
-
-                    // There is no date filter, so every stored position over the limit is sent on
-                    // every run, and the same event goes out again each cycle.
-                    SqlCommand SelectPosicoes = new SqlCommand("Select velocidade from dbo.rota where UnitID = @UnitID and velocidade >= @vel", con);
-
-                    SelectPosicoes.Parameters.AddWithValue("UnitID", unitId);
-                    SelectPosicoes.Parameters.AddWithValue("vel", velocidadeRadar);
-
-                    // The reader must be closed before the next unit's ExecuteReader on the same
-                    // connection, or SqlClient throws because a reader is already open.
-                    SqlDataReader resultReaderpos = SelectPosicoes.ExecuteReader();
-
-                    while (resultReaderpos.Read())
+                    // A failure for one unit, in its radar settings, its positions or a post, is
+                    // reported and the next unit goes on.
+                    try
                     {
-						//Envia evento
-                        NameValueCollection data = new NameValueCollection();
-                        data.Add("reasonID", "20");
-                        // Only the date of the run is sent, not the position's own time, so all
-                        // events from one run carry the same day.
-                        data.Add("dthora", DateTime.Now.ToShortDateString());
-                        data.Add("unit", unitId.ToString());
-                        data.Add("velo", resultReaderpos.GetInt32(0).ToString());
+                        long unitId = resultReadercli.GetInt64(0);
+                        // Positions at or above this value count as speeding; the comparison is
+                        // inclusive.
+                        int velocidadeRadar = resultReadercli.GetInt32(1);
 
-                        const string method = "POST";
-                        string url = LocationManager.URL;
-                        HttpStatusCode httpStatusCode;
-                        // The response body and status are discarded; a non-OK status that does
-                        // not throw is not detected.
-                        SendHTTPRequest(data, method, url, out httpStatusCode);
+                        // There is no date filter, so every stored position over the limit is sent on
+                        // every run, and the same event goes out again each cycle.
+                        SqlCommand SelectPosicoes = new SqlCommand("Select velocidade from dbo.rota where UnitID = @UnitID and velocidade >= @vel", con);
+
+                        SelectPosicoes.Parameters.AddWithValue("UnitID", unitId);
+                        SelectPosicoes.Parameters.AddWithValue("vel", velocidadeRadar);
+
+                        // The reader is closed also when a post throws, or the next unit's
+                        // ExecuteReader and ProcP1 on the same connection would fail.
+                        using (SqlDataReader resultReaderpos = SelectPosicoes.ExecuteReader())
+                        {
+                            while (resultReaderpos.Read())
+                            {
+                                //Envia evento
+                                NameValueCollection data = new NameValueCollection();
+                                data.Add("reasonID", "20");
+                                // Only the date of the run is sent, not the position's own time, so all
+                                // events from one run carry the same day.
+                                data.Add("dthora", DateTime.Now.ToShortDateString());
+                                data.Add("unit", unitId.ToString());
+                                data.Add("velo", resultReaderpos.GetInt32(0).ToString());
+
+                                const string method = "POST";
+                                string url = LocationManager.URL;
+                                HttpStatusCode httpStatusCode;
+                                // The response body and status are discarded; a non-OK status that does
+                                // not throw is not detected.
+                                SendHTTPRequest(data, method, url, out httpStatusCode);
+                            }
+
+                            resultReaderpos.Close();
+                        }
                     }
-
-                    resultReaderpos.Close();
+                    catch (Exception e)
+                    {
+                        Console.Error.WriteLine(String.Format("P1: erro na unidade {0}: {1}", resultReadercli.GetValue(0), e.Message));
+                    }
                 }
 
                 // Fecha leitor e conexão gcm.
                 resultReadercli.Close();
                 conGcm.Close();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.Error.WriteLine("P1: " + e.Message);
             }
 
             //Processa tabelas de resumo

@@ -102,6 +102,7 @@ namespace WebSafetyAnalyser.Processes
                 unitList.Add(new Unit(rd.GetValue(0).ToString(), rd.GetValue(1).ToString(), rd.GetValue(2).ToString()));
             }
             rd.Close();
+            conn.Close();
 
             string sql_connstr = @"Server={0};Database={1};uid={2};pwd={3};";
 
@@ -249,7 +250,7 @@ namespace WebSafetyAnalyser.Processes
         /// <summary>
         /// Writes one KML file per unit under KmlPath/yyyyMMdd named after the unit id, overwriting
         /// any earlier file from the same day. Returns the path, or null after recording the error
-        /// message. listPositions must not be empty.
+        /// message and adding it to the log. listPositions must not be empty.
         /// </summary>
         private String createKml(Unit unit, List<Position> listPositions, DateTime exportDatePast) {
             
@@ -604,6 +605,7 @@ namespace WebSafetyAnalyser.Processes
             }
             catch (Exception e) {
                 this.errorMessage = e.Message;
+                log.Append(String.Format("<b>Erro no KML de {0}: </b>{1}<br/>", unit.Matricula, e.Message));
                 return null;
             }
 
@@ -666,7 +668,7 @@ namespace WebSafetyAnalyser.Processes
                         buf.Append("</b></td></tr>");
                         buf.Append("");
                         log.Append(m);
-                        buf.Append("<br/>");
+                        log.Append("<br/>");
                     }
                     buf.Append("</table><br/>");
                     log.Append("<br/>");

@@ -99,13 +99,17 @@ namespace WebSafetyAnalyser.Processes
                         textWriter.WriteEndDocument();
                         textWriter.Close();
                     }
-                    // FileMode.Create overwrites any file already at this path, so exporting the
-                    // same unit and day again replaces the earlier archive.
+                    // FileMode.Create replaces any file already at this path. Its rows from before
+                    // this run's first row of the day, such as a row at an earlier run's midnight
+                    // cutoff, are already deleted from the table, so they are written again first.
+                    XmlDocument earlier = new XmlDocument();
+                    if (File.Exists(filename)) earlier.Load(filename);
                     FileStream fs = new FileStream(filename, FileMode.Create);         
                     textWriter = new XmlTextWriter(fs, Encoding.UTF8);
                     textWriter.Formatting = Formatting.Indented;
                     textWriter.WriteStartDocument();
                     textWriter.WriteStartElement("ps");
+                    foreach (XmlNode earlierRow in earlier.SelectNodes(String.Format("/ps/p[@d < {0:yyyyMMddHHmmss}]", currentData))) earlierRow.WriteTo(textWriter);
                 }
                 // Within one unit, a new calendar day also starts a new file. This keeps each file
                 // limited to one unit and one day.
@@ -119,11 +123,14 @@ namespace WebSafetyAnalyser.Processes
                         textWriter.WriteEndDocument();
                         textWriter.Close();
                     }
+                    XmlDocument earlier = new XmlDocument();
+                    if (File.Exists(filename)) earlier.Load(filename);
                     FileStream fs = new FileStream(filename, FileMode.Create);
                     textWriter = new XmlTextWriter(fs, Encoding.UTF8);
                     textWriter.Formatting = Formatting.Indented;
                     textWriter.WriteStartDocument();
                     textWriter.WriteStartElement("ps");
+                    foreach (XmlNode earlierRow in earlier.SelectNodes(String.Format("/ps/p[@d < {0:yyyyMMddHHmmss}]", currentData))) earlierRow.WriteTo(textWriter);
 
                 }
                 textWriter.WriteStartElement("p");
@@ -161,6 +168,7 @@ namespace WebSafetyAnalyser.Processes
             SqlCommand Command2 = new SqlCommand(delete, conn);
             Command2.Parameters.AddWithValue("@deleteDate", deleteDate);
             Command2.ExecuteNonQuery();            
+            conn.Close();
         }
 
         /// <summary>
