@@ -184,11 +184,9 @@ namespace WebSafetyAnalyser
 					case Process.P1:
 						this.keepProcessP1 = true;
 						if (this.timeout >= 0) this.timeoutP1 = this.timeout * 1000;
-						// The variable names here are swapped, but each thread runs the method it
-						// is created with.
-						Thread processP4 = new Thread(this.ProcessP1);
-						processP4.Start();
-						this.runningProcesses.Add(Process.P1, processP4);
+						Thread processP1 = new Thread(this.ProcessP1);
+						processP1.Start();
+						this.runningProcesses.Add(Process.P1, processP1);
 						
 						r = true;
 						break;	
@@ -228,9 +226,9 @@ namespace WebSafetyAnalyser
 					case Process.P4:
 						this.keepProcessP4 = true;
 						if (this.timeout >= 0) this.timeoutP4 = this.timeout * 1000;
-						Thread processFP4 = new Thread(this.ProcessP4);
-						processFP4.Start();
-						this.runningProcesses.Add(Process.P4, processFP4);
+						Thread processP4 = new Thread(this.ProcessP4);
+						processP4.Start();
+						this.runningProcesses.Add(Process.P4, processP4);
 
 						r = true;
 						break;
@@ -238,8 +236,8 @@ namespace WebSafetyAnalyser
 					case Process.FP4:
 						this.keepProcessP4 = true;
 						if (this.timeout >= 0) this.timeoutP4 = this.timeout * 1000;
-						Thread processP1 = new Thread(this.ProcessFP4);
-						processP1.Start();
+						Thread processFP4 = new Thread(this.ProcessFP4);
+						processFP4.Start();
 
 						r = true;
 						break;
